@@ -173,6 +173,9 @@ public partial class MainWindowViewModel : ViewModelBase
 
     public TrackedDocumentsViewModel Tracked { get; }
 
+    /// <summary>The page the main window shows: the tracked list.</summary>
+    public TrackedDocumentsViewModel CurrentPage => Tracked;
+
     public DetectionViewModel Detection { get; }
 
     public SettingsViewModel Settings { get; }

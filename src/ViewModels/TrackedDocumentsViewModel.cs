@@ -37,6 +37,9 @@ namespace JallaRel.ViewModels
 
         public ObservableCollection<TrackedDocument> Documents { get; } = new();
 
+        /// <summary>The page's name in the main window's header.</summary>
+        public string Title => "Tracked manuals";
+
         [ObservableProperty]
         private string searchText = string.Empty;
 

@@ -9,6 +9,13 @@ namespace JallaRel.Views;
 
 public partial class DetectionView : UserControl
 {
+    public DetectionView()
+    {
+        InitializeComponent();
+        KeyDown += OnViewKeyDown;
+        PointerPressed += OnViewPointerPressed;
+    }
+
     private void OnViewKeyDown(object? sender, KeyEventArgs e)
     {
         // Marking Escape handled stops it from bubbling to parent controls.

@@ -14,6 +14,13 @@ namespace JallaRel.Views;
 
 public partial class MainWindow : Window
 {
+    public MainWindow()
+    {
+        InitializeComponent();
+        KeyDown += OnWindowKeyDown;
+        Closing += OnClosing;
+    }
+
     private void OnWindowKeyDown(object? sender, KeyEventArgs e)
     {
         // The Settings shortcut uses Cmd on macOS and Ctrl elsewhere. The comparison is exact, so

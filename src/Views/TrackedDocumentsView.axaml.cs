@@ -58,6 +58,8 @@ public partial class TrackedDocumentsView : UserControl
     public TrackedDocumentsView()
     {
         InitializeComponent();
+        KeyDown += OnViewKeyDown;
+        PointerPressed += OnViewPointerPressed;
     }
 
     private void OnAddClicked(object? sender, RoutedEventArgs e)

@@ -1,0 +1,10 @@
+namespace JallaRel.Services.Entitlement
+{
+    public enum EntitlementState
+    {
+        Unknown,
+        SignedOut,
+        NotEntitled,
+        Entitled,
+    }
+}

@@ -1,0 +1,34 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using JallaRel.Models;
+using JallaRel.Services;
+
+namespace JallaRel.ViewModels;
+
+/// <summary>A PDF that matched a manual in Garmin's catalog, offered for tracking.</summary>
+public partial class MatchedManualViewModel : ViewModelBase
+{
+    private readonly GarminManual _entry;
+
+    [ObservableProperty]
+    private bool _isChecked = true;
+
+    public MatchedManualViewModel(GarminManual entry, string sourcePath)
+    {
+        _entry = entry;
+        SourcePath = sourcePath;
+    }
+
+    public string DisplayLabel => _entry.Title;
+    public string EntryPartNumber => _entry.PartNumber;
+    public string? EntrySpecies => _entry.Species;
+    public string? EntryTypeDisplayName => _entry.Type;
+    public string SourcePath { get; }
+
+    public TrackedDocument ToDocument() => new()
+    {
+        Name = _entry.Title,
+        GarminPartNumber = _entry.PartNumber,
+        SourceUrl = _entry.SupportUrl,
+        LocalFilePath = SourcePath,
+    };
+}

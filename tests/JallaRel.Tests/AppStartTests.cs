@@ -1,0 +1,121 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using JallaRel.Models;
+using JallaRel.Services;
+using JallaRel.ViewModels;
+using JallaRel.Views;
+
+namespace JallaRel.Tests;
+
+public class AppStartTests
+{
+    [AvaloniaFact]
+    public async Task Setup_wizard_walks_its_steps_and_finish_saves_the_settings()
+    {
+        using var dir = new TempDir();
+        var store = new JsonSettingsStore(dir.File("settings.json"));
+        var vm = new SetupViewModel(store);
+        var window = new SetupWindow { DataContext = vm };
+        window.Show();
+        var completed = false;
+        vm.SetupCompleted += () => completed = true;
+
+        Assert.False(vm.BackCommand.CanExecute(null));
+        await vm.NextCommand.ExecuteAsync(null);
+        Assert.True(vm.IsStep2);
+        Assert.False(vm.NextCommand.CanExecute(null));
+        vm.SearchFolder = "/manuals";
+        await vm.NextCommand.ExecuteAsync(null);
+        Assert.Equal(("/manuals", "Finish"), (vm.DownloadFolder, vm.NextButtonText));
+        vm.BackCommand.Execute(null);
+        Assert.True(vm.IsStep2);
+        await vm.NextCommand.ExecuteAsync(null);
+        vm.DownloadFolder = "/downloads";
+        await vm.NextCommand.ExecuteAsync(null);
+
+        Assert.True(completed);
+        var saved = await store.LoadAsync();
+        Assert.Equal((true, true, "/downloads"), (saved.HasCompletedSetup, saved.AutoDownloadEnabled, saved.DownloadFolder));
+        Assert.Equal(["/manuals"], saved.SearchFolders);
+    }
+
+    [AvaloniaFact]
+    public async Task Notify_only_setup_finishes_after_the_search_folder_with_no_download_folder()
+    {
+        using var dir = new TempDir();
+        var store = new JsonSettingsStore(dir.File("settings.json"));
+        var vm = new SetupViewModel(store) { NotifyOnlyMode = true };
+
+        await vm.NextCommand.ExecuteAsync(null);
+        vm.SearchFolder = "/manuals";
+        Assert.Equal(("Step 2 of 2", "Finish"), (vm.StepLabel, vm.NextButtonText));
+        await vm.NextCommand.ExecuteAsync(null);
+
+        var saved = await store.LoadAsync();
+        Assert.Equal((true, false, null), (saved.HasCompletedSetup, saved.AutoDownloadEnabled, saved.DownloadFolder));
+    }
+
+    [AvaloniaFact]
+    public async Task Settings_changes_are_kept_for_the_next_start()
+    {
+        using var dir = new TempDir();
+        var store = new JsonSettingsStore(dir.File("settings.json"));
+        await store.SaveAsync(new AppSettings { HasCompletedSetup = true });
+        var vm = new SettingsViewModel(store);
+        await vm.LoadAsync();
+
+        await vm.AddFolderAsync("/one");
+        await vm.AddFolderAsync("/two");
+        await vm.AddFolderAsync("/ONE");
+        vm.SelectedFolder = "/one";
+        await vm.RemoveSelectedFolderCommand.ExecuteAsync(null);
+        vm.AutoCheckEnabled = false;
+        vm.AutoDownloadEnabled = true;
+        await vm.SetDownloadFolderAsync("/downloads");
+        await Wait.Until(() => store.LoadAsync().Result.DownloadFolder == "/downloads");
+
+        var again = new SettingsViewModel(store);
+        await again.LoadAsync();
+        Assert.Equal(["/two"], again.SearchFolders);
+        Assert.Equal((false, true, "/downloads"), (again.AutoCheckEnabled, again.AutoDownloadEnabled, again.DownloadFolder));
+        Assert.True((await store.LoadAsync()).HasCompletedSetup);
+
+        again.ClearDownloadFolderCommand.Execute(null);
+        await Wait.Until(() => store.LoadAsync().Result.DownloadFolder is null);
+    }
+
+    [AvaloniaFact]
+    public async Task History_lists_newest_first_shows_new_entries_and_clears()
+    {
+        using var dir = new TempDir();
+        var store = new JsonLogStore(dir.File("history.json"));
+        await store.AddAsync(new LogEntry { Message = "old", Timestamp = DateTimeOffset.Now.AddDays(-1) });
+        await store.AddAsync(new LogEntry { Message = "newer" });
+        var vm = new LogsViewModel(store);
+        var window = new LogsWindow { DataContext = vm };
+        window.Show();
+        await Wait.Until(() => vm.Entries.Count == 2);
+        Assert.Equal(["newer", "old"], vm.Entries.Select(e => e.Message));
+
+        await store.AddAsync(new LogEntry { Type = LogEntryType.DownloadCompleted, Message = "newest" });
+        await Wait.Until(() => vm.Entries.Count == 3);
+        Assert.Equal("newest", vm.Entries[0].Message);
+
+        await vm.ClearCommand.ExecuteAsync(null);
+        Assert.False(vm.HasEntries);
+        Assert.Empty(await store.LoadAsync());
+    }
+
+    [AvaloniaFact]
+    public void Closing_the_main_window_hides_it_instead_of_ending_the_app()
+    {
+        var window = new MainWindow { DataContext = new MainWindowViewModel(
+            new TrackedDocumentsViewModel(new JsonDocumentStore("unused.json"), new FakeUpdateChecker()),
+            new DetectionViewModel(), new SettingsViewModel(), null, null, null) };
+        window.Show();
+        window.Close();
+        Assert.False(window.IsVisible);
+        window.Show();
+        Assert.True(window.IsVisible);
+    }
+}
