@@ -29,16 +29,16 @@ public sealed class JsonFile<T> where T : new()
 
     public Task WriteAsync(T value) => UnderGateAsync(async () =>
     {
-        await WriteUnlockedAsync(value);
+        await WriteUnlockedAsync(value).ConfigureAwait(false);
         return value;
     });
 
     /// <summary>Reads, changes and writes back the file as one step.</summary>
     public Task UpdateAsync(Action<T> change) => UnderGateAsync(async () =>
     {
-        var value = await ReadUnlockedAsync();
+        var value = await ReadUnlockedAsync().ConfigureAwait(false);
         change(value);
-        await WriteUnlockedAsync(value);
+        await WriteUnlockedAsync(value).ConfigureAwait(false);
         return value;
     });
 
@@ -58,7 +58,7 @@ public sealed class JsonFile<T> where T : new()
     private async Task<T> ReadUnlockedAsync()
     {
         if (!File.Exists(FilePath)) return new T();
-        await using var stream = File.OpenRead(FilePath);
+        using var stream = File.OpenRead(FilePath);
         return await JsonSerializer.DeserializeAsync<T>(stream, Options).ConfigureAwait(false) ?? new T();
     }
 
@@ -68,7 +68,7 @@ public sealed class JsonFile<T> where T : new()
         if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
         // Written beside the file and moved over it, so a crash mid-write leaves the old file.
         var temp = FilePath + ".tmp";
-        await using (var stream = File.Create(temp))
+        using (var stream = File.Create(temp))
         {
             await JsonSerializer.SerializeAsync(stream, value, Options).ConfigureAwait(false);
         }

@@ -72,7 +72,7 @@ public class AppStartTests
         vm.AutoCheckEnabled = false;
         vm.AutoDownloadEnabled = true;
         await vm.SetDownloadFolderAsync("/downloads");
-        await Wait.Until(() => store.LoadAsync().Result.DownloadFolder == "/downloads");
+        await Wait.Until(async () => (await store.LoadAsync()).DownloadFolder == "/downloads");
 
         var again = new SettingsViewModel(store);
         await again.LoadAsync();
@@ -81,7 +81,7 @@ public class AppStartTests
         Assert.True((await store.LoadAsync()).HasCompletedSetup);
 
         again.ClearDownloadFolderCommand.Execute(null);
-        await Wait.Until(() => store.LoadAsync().Result.DownloadFolder is null);
+        await Wait.Until(async () => (await store.LoadAsync()).DownloadFolder is null);
     }
 
     [AvaloniaFact]

@@ -8,67 +8,67 @@ using JallaRel.ViewModels;
 
 namespace JallaRel.Tests;
 
-public class AuthTests
+/// <summary>The sign-in and subscription services as the tests need them.</summary>
+internal sealed class Servers
 {
-    /// <summary>The sign-in and subscription services as the tests need them.</summary>
-    private sealed class Servers
+    private int _issued;
+    public bool Subscribed;
+    public bool Offline;
+    public int UnauthorizedAnswersLeft;
+    public string? AccessToken;
+    public string? RefreshToken;
+    public readonly FakeHttp Http;
+
+    public Servers() => Http = new FakeHttp(Answer);
+
+    private HttpResponseMessage Answer(HttpRequestMessage request)
     {
-        private int _issued;
-        public bool Subscribed;
-        public bool Offline;
-        public int UnauthorizedAnswersLeft;
-        public string? AccessToken;
-        public string? RefreshToken;
-        public readonly FakeHttp Http;
+        if (Offline) return FakeHttp.Unreachable();
+        var path = request.RequestUri!.PathAndQuery;
+        var body = request.Content is null ? default : JsonDocument.Parse(request.Content.ReadAsStringAsync().Result).RootElement;
+        string? Field(string name) => body.ValueKind == JsonValueKind.Object && body.TryGetProperty(name, out var v) ? v.GetString() : null;
+        HttpResponseMessage Refuse(string reason) => FakeHttp.Json(
+            $$"""{"error":"invalid_grant","error_description":"{{reason}}"}""", HttpStatusCode.BadRequest);
 
-        public Servers() => Http = new FakeHttp(Answer);
-
-        private HttpResponseMessage Answer(HttpRequestMessage request)
+        switch (path)
         {
-            if (Offline) return FakeHttp.Unreachable();
-            var path = request.RequestUri!.PathAndQuery;
-            var body = request.Content is null ? default : JsonDocument.Parse(request.Content.ReadAsStringAsync().Result).RootElement;
-            string? Field(string name) => body.ValueKind == JsonValueKind.Object && body.TryGetProperty(name, out var v) ? v.GetString() : null;
-            HttpResponseMessage Refuse(string reason) => FakeHttp.Json(
-                $$"""{"error":"invalid_grant","error_description":"{{reason}}"}""", HttpStatusCode.BadRequest);
-
-            switch (path)
-            {
-                case "/auth/v1/token?grant_type=password":
-                    if (Field("email") == "unconfirmed@example.com") return Refuse("Email not confirmed");
-                    return Field("password") == "secret" ? Issue(Field("email")!) : Refuse("Invalid login credentials");
-                case "/auth/v1/token?grant_type=refresh_token":
-                    return Field("refresh_token") == RefreshToken ? Issue("pilot@example.com") : Refuse("Invalid Refresh Token");
-                case "/auth/v1/logout":
-                    AccessToken = null;
-                    return FakeHttp.Status(HttpStatusCode.NoContent);
-                case "/v1/entitlement":
-                    if (UnauthorizedAnswersLeft-- > 0 || request.Headers.Authorization?.Parameter != AccessToken)
-                        return FakeHttp.Status(HttpStatusCode.Unauthorized);
-                    return FakeHttp.Json(Subscribed
-                        ? """{"subscribed":true,"status":"active","plan":"year","valid_until":"2027-06-15T12:00:00Z","cancel_at_period_end":false}"""
-                        : """{"subscribed":false,"status":"","plan":null,"valid_until":null,"cancel_at_period_end":false}""");
-            }
-            return FakeHttp.Status(HttpStatusCode.NotFound);
+            case "/auth/v1/token?grant_type=password":
+                if (Field("email") == "unconfirmed@example.com") return Refuse("Email not confirmed");
+                return Field("password") == "secret" ? Issue(Field("email")!) : Refuse("Invalid login credentials");
+            case "/auth/v1/token?grant_type=refresh_token":
+                return Field("refresh_token") == RefreshToken ? Issue("pilot@example.com") : Refuse("Invalid Refresh Token");
+            case "/auth/v1/logout":
+                AccessToken = null;
+                return FakeHttp.Status(HttpStatusCode.NoContent);
+            case "/v1/entitlement":
+                if (UnauthorizedAnswersLeft-- > 0 || request.Headers.Authorization?.Parameter != AccessToken)
+                    return FakeHttp.Status(HttpStatusCode.Unauthorized);
+                return FakeHttp.Json(Subscribed
+                    ? """{"subscribed":true,"status":"active","plan":"year","valid_until":"2027-06-15T12:00:00Z","cancel_at_period_end":false}"""
+                    : """{"subscribed":false,"status":"","plan":null,"valid_until":null,"cancel_at_period_end":false}""");
         }
-
-        private HttpResponseMessage Issue(string email)
-        {
-            _issued++;
-            AccessToken = "access-" + _issued;
-            RefreshToken = "refresh-" + _issued;
-            return FakeHttp.Json($$"""
-                {"access_token":"{{AccessToken}}","token_type":"bearer","expires_in":3600,
-                 "refresh_token":"{{RefreshToken}}","user":{"email":"{{email}}"} }
-                """);
-        }
-
-        public AuthService Auth(string sessionFile)
-            => new(new HttpSupabaseAuthClient(Http.Client(), "http://auth.test"), new FileAuthTokenStore(sessionFile));
-
-        public EntitlementService Entitlement(AuthService auth) => new(auth, Http.Client(), "http://entitlement.test");
+        return FakeHttp.Status(HttpStatusCode.NotFound);
     }
 
+    private HttpResponseMessage Issue(string email)
+    {
+        _issued++;
+        AccessToken = "access-" + _issued;
+        RefreshToken = "refresh-" + _issued;
+        return FakeHttp.Json($$"""
+            {"access_token":"{{AccessToken}}","token_type":"bearer","expires_in":3600,
+             "refresh_token":"{{RefreshToken}}","user":{"email":"{{email}}"} }
+            """);
+    }
+
+    public AuthService Auth(string sessionFile)
+        => new(new HttpSupabaseAuthClient(Http.Client(), "http://auth.test"), new FileAuthTokenStore(sessionFile));
+
+    public EntitlementService Entitlement(AuthService auth) => new(auth, Http.Client(), "http://entitlement.test");
+}
+
+public class AuthTests
+{
     private static MainWindowViewModel MainWindow(AuthService auth, EntitlementService entitlement)
         => new(new TrackedDocumentsViewModel(new JsonDocumentStore("unused.json"), new FakeUpdateChecker()),
             new DetectionViewModel(), new SettingsViewModel(), auth, entitlement, null);

@@ -31,14 +31,14 @@ public sealed class TempDir : IDisposable
 /// <summary>Answers HTTP requests from a function, and remembers what was asked.</summary>
 public class FakeHttp : HttpMessageHandler
 {
-    private readonly Func<HttpRequestMessage, Task<HttpResponseMessage>> _answer;
+    private readonly Func<HttpRequestMessage, CancellationToken, Task<HttpResponseMessage>> _answer;
 
     public FakeHttp(Func<HttpRequestMessage, HttpResponseMessage> answer)
-        : this(request => Task.FromResult(answer(request)))
+        : this((request, _) => Task.FromResult(answer(request)))
     {
     }
 
-    public FakeHttp(Func<HttpRequestMessage, Task<HttpResponseMessage>> answer)
+    public FakeHttp(Func<HttpRequestMessage, CancellationToken, Task<HttpResponseMessage>> answer)
     {
         _answer = answer;
     }
@@ -50,7 +50,7 @@ public class FakeHttp : HttpMessageHandler
     protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
     {
         Requests.Add($"{request.Method} {request.RequestUri!.PathAndQuery}");
-        return _answer(request);
+        return _answer(request, ct);
     }
 
     public static HttpResponseMessage Json(string json, HttpStatusCode status = HttpStatusCode.OK)
@@ -102,13 +102,15 @@ public static class FakeGarmin
 public static class Wait
 {
     /// <summary>Lets posted UI work and unawaited saves run until the condition holds, or fails after 5 s.</summary>
-    public static async Task Until(Func<bool> condition)
+    public static Task Until(Func<bool> condition) => Until(() => Task.FromResult(condition()));
+
+    public static async Task Until(Func<Task<bool>> condition)
     {
-        for (var i = 0; i < 250 && !condition(); i++)
+        for (var i = 0; i < 250 && !await condition(); i++)
         {
             Avalonia.Threading.Dispatcher.UIThread.RunJobs();
             await Task.Delay(20);
         }
-        Assert.True(condition());
+        Assert.True(await condition());
     }
 }
