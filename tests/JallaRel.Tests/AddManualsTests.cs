@@ -1,0 +1,140 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using JallaRel.Models;
+using JallaRel.Services;
+using JallaRel.ViewModels;
+using JallaRel.Views;
+
+namespace JallaRel.Tests;
+
+public class AddManualsTests
+{
+    private static readonly FakeGarmin.Entry[] Catalog =
+    [
+        new("190-02291-20", "G1000 NXi Pilot's Guide", "B", "010-01234-00"),
+        new("190-01007-03", "GTN 750Xi Pilot's Guide", "D", "010-02345-00"),
+    ];
+
+    private static (AddDeviceViewModel Vm, TrackedDocumentsViewModel Tracked, JsonLogStore Log) Build(TempDir dir, FakeHttp garmin)
+    {
+        var log = new JsonLogStore(dir.File("history.json"));
+        var tracked = new TrackedDocumentsViewModel(new JsonDocumentStore(dir.File("documents.json")), new FakeUpdateChecker(), log);
+        return (new AddDeviceViewModel(new RecursiveFileScanner(), new GarminCatalog(garmin.Client(), FakeGarmin.Base), tracked), tracked, log);
+    }
+
+    [AvaloniaFact]
+    public async Task A_folder_scan_matches_pdfs_to_the_catalog_and_adds_the_checked_ones()
+    {
+        using var dir = new TempDir();
+        Directory.CreateDirectory(dir.File("sub"));
+        Pdf.Write(dir.File("g1000.pdf"), "G1000 NXi Pilot's Guide", "Part number 190-02291-20 Rev. B");
+        Pdf.Write(dir.File("sub/gtn.pdf"), "GTN 750Xi 190-01007-03", "Pilot's Guide");
+        Pdf.Write(dir.File("recipe.pdf"), "Pancakes", "Flour, eggs, milk");
+        File.WriteAllText(dir.File("notes.txt"), "190-02291-21");
+        var (vm, tracked, log) = Build(dir, FakeGarmin.Serving(Catalog));
+        var closed = false;
+        vm.CloseRequested += () => closed = true;
+
+        await vm.ScanAsync(dir.Path);
+
+        Assert.Equal("3 PDFs · 2 matched the Garmin catalog", vm.ScanSummaryHeadline);
+        var gtn = vm.ScanItems.Single(i => i.EntryPartNumber == "190-01007-03");
+        Assert.Equal(("GTN 750Xi Pilot's Guide", "Aviation", "Pilot's Guide", dir.File("sub/gtn.pdf")),
+            (gtn.DisplayLabel, gtn.EntrySpecies, gtn.EntryTypeDisplayName, gtn.SourcePath));
+        vm.ScanItems.Single(i => i.EntryPartNumber == "190-02291-20").IsChecked = false;
+        Assert.Equal("Add 1 manual", vm.AddButtonLabel);
+
+        vm.AddMatchedCommand.Execute(null);
+
+        Assert.True(closed);
+        var added = Assert.Single(tracked.Documents);
+        Assert.Equal(("GTN 750Xi Pilot's Guide", "190-01007-03", FakeGarmin.Base + "/en-US/?partNumber=010-02345-00", dir.File("sub/gtn.pdf")),
+            (added.Name, added.GarminPartNumber, added.SourceUrl, added.LocalFilePath));
+        await Wait.Until(async () => (await log.LoadAsync()).Any(e => e.Type == LogEntryType.DocumentAdded));
+    }
+
+    [Fact]
+    public void The_part_number_is_found_in_the_file_name_the_title_or_the_first_page()
+    {
+        using var dir = new TempDir();
+        Pdf.Write(dir.File("190-02291-20_B.pdf"), "Pilot's Guide", "nothing");
+        Pdf.Write(dir.File("by-title.pdf"), "Manual 190-01007-03", "nothing");
+        Pdf.Write(dir.File("by-text.pdf"), null, "Part 190-00963-00 Rev. F");
+        Pdf.Write(dir.File("none.pdf"), "Pancakes", "phone 4190-12345-678");
+        File.WriteAllText(dir.File("190-11111-11 broken.pdf"), "not a pdf");
+
+        Assert.Equal(new PdfManualInfo("Pilot's Guide", "190-02291-20"), PdfManualReader.Read(dir.File("190-02291-20_B.pdf")));
+        Assert.Equal("190-01007-03", PdfManualReader.Read(dir.File("by-title.pdf")).PartNumber);
+        Assert.Equal(new PdfManualInfo(null, "190-00963-00"), PdfManualReader.Read(dir.File("by-text.pdf")));
+        Assert.Null(PdfManualReader.Read(dir.File("none.pdf")).PartNumber);
+        Assert.Equal("190-11111-11", PdfManualReader.Read(dir.File("190-11111-11 broken.pdf")).PartNumber);
+    }
+
+    [AvaloniaFact]
+    public async Task Pdfs_the_catalog_lacks_are_said_so_and_an_unreachable_catalog_is_an_error()
+    {
+        using var dir = new TempDir();
+        Pdf.Write(dir.File("unknown.pdf"), "Manual 190-99999-99", "text");
+        var (vm, _, _) = Build(dir, FakeGarmin.Serving(Catalog));
+        await vm.ScanFilesAsync([dir.File("unknown.pdf")]);
+        Assert.Equal(("None of these PDFs is a Garmin manual in the catalog.", false), (vm.ProgressStatus, vm.HasError));
+        Assert.False(vm.AddMatchedCommand.CanExecute(null));
+
+        var (offline, _, _) = Build(dir, new FakeHttp(_ => FakeHttp.Unreachable()));
+        await offline.ScanFilesAsync([dir.File("unknown.pdf")]);
+        Assert.True(offline.HasError);
+        Assert.Equal("Couldn't reach Garmin's catalog: Connection refused", offline.ProgressStatus);
+    }
+
+    private static void Click(Window window, string content)
+        => window.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == content)
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    [AvaloniaFact]
+    public async Task The_single_manual_form_needs_a_name_asks_about_a_missing_source_url_and_adds()
+    {
+        var owner = new Window();
+        owner.Show();
+        var vm = new AddDocumentViewModel { LocalFilePath = "/manuals/g1000.pdf" };
+        var form = new AddDocumentWindow { DataContext = vm };
+        var result = form.ShowDialog<TrackedDocument?>(owner);
+
+        Click(form, "Add");
+        Assert.True(form.IsVisible);
+
+        vm.Name = "G1000 NXi Pilot's Guide";
+        Click(form, "Add");
+        var confirm = Assert.IsType<ConfirmWindow>(await WaitForDialog(form));
+        Click(confirm, "Add anyway");
+
+        var added = await result;
+        Assert.Equal(("G1000 NXi Pilot's Guide", "/manuals/g1000.pdf", null), (added?.Name, added?.LocalFilePath, added?.SourceUrl));
+    }
+
+    private static async Task<Window> WaitForDialog(Window owner)
+    {
+        await Wait.Until(() => owner.OwnedWindows.Count > 0);
+        return owner.OwnedWindows[0];
+    }
+
+    [AvaloniaFact]
+    public async Task Editing_a_document_writes_into_it_and_the_change_survives_a_restart()
+    {
+        using var dir = new TempDir();
+        var store = new JsonDocumentStore(dir.File("documents.json"));
+        var tracked = new TrackedDocumentsViewModel(store, new FakeUpdateChecker());
+        var doc = new TrackedDocument { Name = "Old", LocalFilePath = "/m.pdf", LocalVersion = "A" };
+        tracked.AddDocument(doc);
+
+        var edit = new AddDocumentViewModel(doc) { Name = "G1000 NXi Pilot's Guide", ManualPartNumber = "190-02291-20", CurrentLocalVersion = "B" };
+        Assert.Equal(("Edit manual", "Save"), (edit.WindowTitle, edit.SubmitButtonText));
+        Assert.Same(doc, edit.ToDocument());
+        tracked.UpdateDocument(doc);
+
+        await Wait.Until(async () => (await store.LoadAsync()).SingleOrDefault()?.Name == "G1000 NXi Pilot's Guide");
+        var reloaded = (await new JsonDocumentStore(dir.File("documents.json")).LoadAsync()).Single();
+        Assert.Equal(("190-02291-20", "B"), (reloaded.GarminPartNumber, reloaded.LocalVersion));
+    }
+}
