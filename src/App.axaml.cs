@@ -52,7 +52,7 @@ public partial class App : Application
 
     private void BuildServices()
     {
-        var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+        var http = new HttpClient();
         var documents = new JsonDocumentStore();
         _settingsStore = new JsonSettingsStore();
         _logStore = new JsonLogStore();

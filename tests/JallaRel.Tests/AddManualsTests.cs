@@ -11,12 +11,6 @@ namespace JallaRel.Tests;
 
 public class AddManualsTests
 {
-    private static readonly FakeGarmin.Entry[] Catalog =
-    [
-        new("190-02291-20", "G1000 NXi Pilot's Guide", "B", "010-01234-00"),
-        new("190-01007-03", "GTN 750Xi Pilot's Guide", "D", "010-02345-00"),
-    ];
-
     private static (AddDeviceViewModel Vm, TrackedDocumentsViewModel Tracked, JsonLogStore Log) Build(TempDir dir, FakeHttp garmin)
     {
         var log = new JsonLogStore(dir.File("history.json"));
@@ -33,7 +27,7 @@ public class AddManualsTests
         Pdf.Write(dir.File("sub/gtn.pdf"), "GTN 750Xi 190-01007-03", "Pilot's Guide");
         Pdf.Write(dir.File("recipe.pdf"), "Pancakes", "Flour, eggs, milk");
         File.WriteAllText(dir.File("notes.txt"), "190-02291-21");
-        var (vm, tracked, log) = Build(dir, FakeGarmin.Serving(Catalog));
+        var (vm, tracked, log) = Build(dir, FakeGarmin.Serving(FakeGarmin.Catalog));
         var closed = false;
         vm.CloseRequested += () => closed = true;
 
@@ -77,7 +71,7 @@ public class AddManualsTests
     {
         using var dir = new TempDir();
         Pdf.Write(dir.File("unknown.pdf"), "Manual 190-99999-99", "text");
-        var (vm, _, _) = Build(dir, FakeGarmin.Serving(Catalog));
+        var (vm, _, _) = Build(dir, FakeGarmin.Serving(FakeGarmin.Catalog));
         await vm.ScanFilesAsync([dir.File("unknown.pdf")]);
         Assert.Equal(("None of these PDFs is a Garmin manual in the catalog.", false), (vm.ProgressStatus, vm.HasError));
         Assert.False(vm.AddMatchedCommand.CanExecute(null));

@@ -65,6 +65,16 @@ internal sealed class Servers
         => new(new HttpSupabaseAuthClient(Http.Client(), "http://auth.test"), new FileAuthTokenStore(sessionFile));
 
     public EntitlementService Entitlement(AuthService auth) => new(auth, Http.Client(), "http://entitlement.test");
+
+    /// <summary>Signs the test user in and waits for the first entitlement answer.</summary>
+    public async Task<(AuthService Auth, EntitlementService Entitlement)> SignedInAsync(string sessionFile)
+    {
+        var auth = Auth(sessionFile);
+        var entitlement = Entitlement(auth);
+        await auth.SignInAsync("pilot@example.com", "secret");
+        await entitlement.RefreshAsync();
+        return (auth, entitlement);
+    }
 }
 
 public class AuthTests
@@ -103,11 +113,9 @@ public class AuthTests
     {
         using var dir = new TempDir();
         var servers = new Servers();
-        var auth = servers.Auth(dir.File("session.json"));
-        var entitlement = servers.Entitlement(auth);
+        var (auth, entitlement) = await servers.SignedInAsync(dir.File("session.json"));
         var main = MainWindow(auth, entitlement);
-        await auth.SignInAsync("pilot@example.com", "secret");
-        await Wait.Until(() => entitlement.State == EntitlementState.NotEntitled);
+        Assert.Equal(EntitlementState.NotEntitled, entitlement.State);
 
         servers.Subscribed = true;
         await entitlement.RefreshAsync();
@@ -141,11 +149,8 @@ public class AuthTests
     {
         using var dir = new TempDir();
         var servers = new Servers();
-        var auth = servers.Auth(dir.File("session.json"));
-        var entitlement = servers.Entitlement(auth);
+        var (auth, entitlement) = await servers.SignedInAsync(dir.File("session.json"));
         var main = MainWindow(auth, entitlement);
-        await auth.SignInAsync("pilot@example.com", "secret");
-        await Wait.Until(() => entitlement.State == EntitlementState.NotEntitled);
         var snapshot = entitlement.LastSnapshot;
 
         servers.Offline = true;
@@ -164,10 +169,7 @@ public class AuthTests
     {
         using var dir = new TempDir();
         var servers = new Servers { Subscribed = true };
-        var auth = servers.Auth(dir.File("session.json"));
-        var entitlement = servers.Entitlement(auth);
-        await auth.SignInAsync("pilot@example.com", "secret");
-        await entitlement.RefreshAsync();
+        var (auth, entitlement) = await servers.SignedInAsync(dir.File("session.json"));
 
         servers.UnauthorizedAnswersLeft = 1;
         await entitlement.RefreshAsync();

@@ -81,6 +81,12 @@ public static class FakeGarmin
 
     public record Entry(string PartNumber, string Title, string Revision, string Device);
 
+    public static readonly Entry[] Catalog =
+    [
+        new("190-02291-20", "G1000 NXi Pilot's Guide", "B", "010-01234-00"),
+        new("190-01007-03", "GTN 750Xi Pilot's Guide", "D", "010-02345-00"),
+    ];
+
     public static FakeHttp Serving(params Entry[] manuals) => new(request =>
     {
         var parts = request.RequestUri!.AbsolutePath.Trim('/').Split('/');

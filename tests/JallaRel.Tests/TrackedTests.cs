@@ -9,12 +9,6 @@ namespace JallaRel.Tests;
 
 public class TrackedTests
 {
-    private static readonly FakeGarmin.Entry[] Catalog =
-    [
-        new("190-02291-20", "G1000 NXi Pilot's Guide", "B", "010-01234-00"),
-        new("190-01007-03", "GTN 750Xi Pilot's Guide", "D", "010-02345-00"),
-    ];
-
     private static string Support(string device) => FakeGarmin.Base + "/en-US/?partNumber=" + device;
 
     private sealed class Setup : IDisposable
@@ -52,7 +46,7 @@ public class TrackedTests
     [AvaloniaFact]
     public async Task Check_all_gives_each_document_its_status_and_logs_it()
     {
-        using var s = new Setup(FakeGarmin.Serving(Catalog));
+        using var s = new Setup(FakeGarmin.Serving(FakeGarmin.Catalog));
         var current = s.Track("current", "190-02291-20", "010-01234-00", "Rev. b");
         var behind = s.Track("behind", "190-01007-03", "010-02345-00", "C");
         var missing = s.Track("missing", "190-02291-20", "010-01234-00", "B", fileExists: false);
@@ -74,7 +68,7 @@ public class TrackedTests
     [AvaloniaFact]
     public async Task Download_saves_the_new_revision_into_the_download_folder()
     {
-        using var s = new Setup(FakeGarmin.Serving(Catalog));
+        using var s = new Setup(FakeGarmin.Serving(FakeGarmin.Catalog));
         var behind = s.Track("behind", "190-01007-03", "010-02345-00", "C");
         await s.Tracked.CheckOneAsync(behind);
 
@@ -90,7 +84,7 @@ public class TrackedTests
     [AvaloniaFact]
     public async Task With_auto_download_on_a_check_that_finds_an_update_downloads_it()
     {
-        using var s = new Setup(FakeGarmin.Serving(Catalog), autoDownload: true);
+        using var s = new Setup(FakeGarmin.Serving(FakeGarmin.Catalog), autoDownload: true);
         var behind = s.Track("behind", "190-01007-03", "010-02345-00", "C");
 
         await s.Tracked.CheckOneAsync(behind);
@@ -102,7 +96,7 @@ public class TrackedTests
     [AvaloniaFact]
     public async Task A_failed_download_is_reported_and_leaves_the_document_as_it_was()
     {
-        using var s = new Setup(FakeGarmin.Serving(Catalog));
+        using var s = new Setup(FakeGarmin.Serving(FakeGarmin.Catalog));
         var behind = s.Track("behind", "190-01007-03", "010-02345-00", "C");
         behind.LatestKnownDownloadUrl = FakeGarmin.Base + "/files/gone.pdf";
         behind.Status = DocumentStatus.UpdateAvailable;
@@ -120,7 +114,7 @@ public class TrackedTests
     public async Task Cancel_ends_a_run_after_the_documents_already_checked()
     {
         var reached = new TaskCompletionSource();
-        var garmin = FakeGarmin.Serving(Catalog);
+        var garmin = FakeGarmin.Serving(FakeGarmin.Catalog);
         var blocking = new FakeHttp(async (request, ct) =>
         {
             if (!request.RequestUri!.AbsolutePath.Contains("010-02345-00"))
@@ -147,7 +141,7 @@ public class TrackedTests
     [Fact]
     public async Task The_checker_turns_each_failure_into_an_error_and_only_cancellation_throws()
     {
-        var checker = new GarminUpdateChecker(new GarminCatalog(FakeGarmin.Serving(Catalog).Client(), FakeGarmin.Base));
+        var checker = new GarminUpdateChecker(new GarminCatalog(FakeGarmin.Serving(FakeGarmin.Catalog).Client(), FakeGarmin.Base));
         async Task<string?> ErrorOf(string? device, string part)
             => (await checker.CheckAsync(new TrackedDocument { SourceUrl = device is null ? "https://example.com/manual" : Support(device), GarminPartNumber = part })).ErrorMessage;
 
@@ -172,16 +166,12 @@ public class TrackedTests
     [AvaloniaFact]
     public async Task Automatic_checks_run_only_while_entitled_and_switched_on_and_then_once_a_day()
     {
-        using var s = new Setup(FakeGarmin.Serving(Catalog));
+        using var s = new Setup(FakeGarmin.Serving(FakeGarmin.Catalog));
         var doc = s.Track("current", "190-02291-20", "010-01234-00", "B");
         var servers = new Servers();
-        var auth = servers.Auth(s.Dir.File("session.json"));
-        var entitlement = servers.Entitlement(auth);
+        var (_, entitlement) = await servers.SignedInAsync(s.Dir.File("session.json"));
         var clock = new Clock();
         var scheduler = new AutoCheckScheduler(entitlement, s.Settings, s.Tracked, clock);
-        await s.Settings.SaveAsync(new AppSettings { AutoCheckEnabled = true });
-        await auth.SignInAsync("pilot@example.com", "secret");
-        await Wait.Until(() => entitlement.State == EntitlementState.NotEntitled);
 
         await scheduler.TickAsync();
         Assert.Null(doc.LastCheckedUtc);
