@@ -3,13 +3,16 @@ using UglyToad.PdfPig;
 
 namespace JallaRel.Services;
 
-/// <summary>What a PDF says about itself: its title and the Garmin manual part number it names.</summary>
-public record PdfManualInfo(string? Title, string? PartNumber);
+/// <summary>What a PDF says about itself: its title, and the Garmin manual part number and revision it names.</summary>
+public record PdfManualInfo(string? Title, string? PartNumber, string? Revision = null);
 
 public static class PdfManualReader
 {
     /// <summary>A Garmin manual part number, e.g. 190-02291-20.</summary>
     private static readonly Regex PartNumber = new(@"(?<!\d)190-\d{5}-\d{2}(?!\d)");
+
+    /// <summary>The revision a manual's first page names, e.g. "Rev. B".</summary>
+    private static readonly Regex Revision = new(@"\bRev\.?\s*([A-Z0-9]{1,3})\b");
 
     /// <summary>
     /// The part number is looked for in the file name, then the title, then the first page. A
@@ -31,7 +34,8 @@ public static class PdfManualReader
         }
 
         var part = Find(Path.GetFileName(path)) ?? Find(title) ?? Find(firstPage);
-        return new PdfManualInfo(title, part);
+        var revision = firstPage is null ? null : Revision.Match(firstPage) is { Success: true } r ? r.Groups[1].Value : null;
+        return new PdfManualInfo(title, part, revision);
     }
 
     private static string? Find(string? text)

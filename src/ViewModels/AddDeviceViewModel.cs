@@ -91,7 +91,7 @@ public partial class AddDeviceViewModel : ViewModelBase
                 ProgressStatus = $"Matching {Path.GetFileName(path)}... ({done + 1}/{paths.Count})";
                 var info = await Task.Run(() => PdfManualReader.Read(path));
                 var entry = info.PartNumber is null ? null : await _catalog.GetManualAsync(info.PartNumber);
-                if (entry is not null) ScanItems.Add(new MatchedManualViewModel(entry, path));
+                if (entry is not null) ScanItems.Add(new MatchedManualViewModel(entry, path, info.Revision));
                 done++;
             }
             ProgressStatus = paths.Count == 0 ? "No PDFs found here."

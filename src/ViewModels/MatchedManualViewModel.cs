@@ -8,14 +8,16 @@ namespace JallaRel.ViewModels;
 public partial class MatchedManualViewModel : ViewModelBase
 {
     private readonly GarminManual _entry;
+    private readonly string? _revision;
 
     [ObservableProperty]
     private bool _isChecked = true;
 
-    public MatchedManualViewModel(GarminManual entry, string sourcePath)
+    public MatchedManualViewModel(GarminManual entry, string sourcePath, string? revision = null)
     {
         _entry = entry;
         SourcePath = sourcePath;
+        _revision = revision;
     }
 
     public string DisplayLabel => _entry.Title;
@@ -30,5 +32,6 @@ public partial class MatchedManualViewModel : ViewModelBase
         GarminPartNumber = _entry.PartNumber,
         SourceUrl = _entry.SupportUrl,
         LocalFilePath = SourcePath,
+        LocalVersion = _revision,
     };
 }

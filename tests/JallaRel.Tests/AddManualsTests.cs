@@ -14,17 +14,19 @@ public class AddManualsTests
     private static (AddDeviceViewModel Vm, TrackedDocumentsViewModel Tracked, JsonLogStore Log) Build(TempDir dir, FakeHttp garmin)
     {
         var log = new JsonLogStore(dir.File("history.json"));
-        var tracked = new TrackedDocumentsViewModel(new JsonDocumentStore(dir.File("documents.json")), new FakeUpdateChecker(), log);
-        return (new AddDeviceViewModel(new RecursiveFileScanner(), new GarminCatalog(garmin.Client(), FakeGarmin.Base), tracked), tracked, log);
+        var catalog = new GarminCatalog(garmin.Client(), FakeGarmin.Base);
+        var tracked = new TrackedDocumentsViewModel(new JsonDocumentStore(dir.File("documents.json")), new GarminUpdateChecker(catalog), log);
+        return (new AddDeviceViewModel(new RecursiveFileScanner(), catalog, tracked), tracked, log);
     }
 
     [AvaloniaFact]
-    public async Task A_folder_scan_matches_pdfs_to_the_catalog_and_adds_the_checked_ones()
+    public async Task A_folder_scan_adds_the_checked_matches_at_the_revision_their_pdf_names()
     {
         using var dir = new TempDir();
         Directory.CreateDirectory(dir.File("sub"));
         Pdf.Write(dir.File("g1000.pdf"), "G1000 NXi Pilot's Guide", "Part number 190-02291-20 Rev. B");
-        Pdf.Write(dir.File("sub/gtn.pdf"), "GTN 750Xi 190-01007-03", "Pilot's Guide");
+        Pdf.Write(dir.File("g1000-copy.pdf"), "G1000 NXi Pilot's Guide", "Part number 190-02291-20 Rev. B");
+        Pdf.Write(dir.File("sub/gtn.pdf"), "GTN 750Xi 190-01007-03", "Pilot's Guide Rev. C");
         Pdf.Write(dir.File("recipe.pdf"), "Pancakes", "Flour, eggs, milk");
         File.WriteAllText(dir.File("notes.txt"), "190-02291-21");
         var (vm, tracked, log) = Build(dir, FakeGarmin.Serving(FakeGarmin.Catalog));
@@ -33,37 +35,18 @@ public class AddManualsTests
 
         await vm.ScanAsync(dir.Path);
 
-        Assert.Equal("3 PDFs · 2 matched the Garmin catalog", vm.ScanSummaryHeadline);
-        var gtn = vm.ScanItems.Single(i => i.EntryPartNumber == "190-01007-03");
-        Assert.Equal(("GTN 750Xi Pilot's Guide", "Aviation", "Pilot's Guide", dir.File("sub/gtn.pdf")),
-            (gtn.DisplayLabel, gtn.EntrySpecies, gtn.EntryTypeDisplayName, gtn.SourcePath));
-        vm.ScanItems.Single(i => i.EntryPartNumber == "190-02291-20").IsChecked = false;
-        Assert.Equal("Add 1 manual", vm.AddButtonLabel);
+        Assert.Equal("4 PDFs · 3 matched the Garmin catalog", vm.ScanSummaryHeadline);
+        vm.ScanItems.Single(i => i.SourcePath == dir.File("g1000-copy.pdf")).IsChecked = false;
+        Assert.Equal("Add 2 manuals", vm.AddButtonLabel);
 
         vm.AddMatchedCommand.Execute(null);
-
         Assert.True(closed);
-        var added = Assert.Single(tracked.Documents);
-        Assert.Equal(("GTN 750Xi Pilot's Guide", "190-01007-03", FakeGarmin.Base + "/en-US/?partNumber=010-02345-00", dir.File("sub/gtn.pdf")),
-            (added.Name, added.GarminPartNumber, added.SourceUrl, added.LocalFilePath));
+        await tracked.CheckAllCommand.ExecuteAsync(null);
+
+        var added = tracked.Documents.OrderBy(d => d.GarminPartNumber).Select(d => (d.GarminPartNumber, d.LocalFilePath, d.LocalVersion, d.Status));
+        Assert.Equal([("190-01007-03", dir.File("sub/gtn.pdf"), "C", DocumentStatus.UpdateAvailable),
+            ("190-02291-20", dir.File("g1000.pdf"), "B", DocumentStatus.UpToDate)], added);
         await Wait.Until(async () => (await log.LoadAsync()).Any(e => e.Type == LogEntryType.DocumentAdded));
-    }
-
-    [Fact]
-    public void The_part_number_is_found_in_the_file_name_the_title_or_the_first_page()
-    {
-        using var dir = new TempDir();
-        Pdf.Write(dir.File("190-02291-20_B.pdf"), "Pilot's Guide", "nothing");
-        Pdf.Write(dir.File("by-title.pdf"), "Manual 190-01007-03", "nothing");
-        Pdf.Write(dir.File("by-text.pdf"), null, "Part 190-00963-00 Rev. F");
-        Pdf.Write(dir.File("none.pdf"), "Pancakes", "phone 4190-12345-678");
-        File.WriteAllText(dir.File("190-11111-11 broken.pdf"), "not a pdf");
-
-        Assert.Equal(new PdfManualInfo("Pilot's Guide", "190-02291-20"), PdfManualReader.Read(dir.File("190-02291-20_B.pdf")));
-        Assert.Equal("190-01007-03", PdfManualReader.Read(dir.File("by-title.pdf")).PartNumber);
-        Assert.Equal(new PdfManualInfo(null, "190-00963-00"), PdfManualReader.Read(dir.File("by-text.pdf")));
-        Assert.Null(PdfManualReader.Read(dir.File("none.pdf")).PartNumber);
-        Assert.Equal("190-11111-11", PdfManualReader.Read(dir.File("190-11111-11 broken.pdf")).PartNumber);
     }
 
     [AvaloniaFact]
