@@ -68,6 +68,11 @@ public partial class App : Application
             new SettingsViewModel(_settingsStore, Auth, Entitlement), Auth, Entitlement, Updates);
         _mainWindow = new MainWindow { DataContext = _main };
         _autoCheck = new AutoCheckScheduler(Entitlement, _settingsStore, tracked);
+        tracked.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(TrackedDocumentsViewModel.AggregateStatusText))
+                TrayIcon.GetIcons(this)![0].ToolTipText = "Galrorex — " + tracked.AggregateStatusText;
+        };
     }
 
     private async Task StartAsync()
@@ -75,7 +80,8 @@ public partial class App : Application
         var settings = await _settingsStore.LoadAsync();
         if (settings.HasCompletedSetup)
         {
-            ShowMainWindow();
+            // Launched at login, the app starts in the tray; its Open shows the window.
+            if (_desktop?.Args?.Contains(AutoLaunchService.TrayArgument) != true) ShowMainWindow();
         }
         else
         {
@@ -160,6 +166,8 @@ public partial class App : Application
     public async void OpenAddSingleManual()
     {
         var window = new AddDocumentWindow { DataContext = new AddDocumentViewModel() };
+        // A dialog needs a visible owner, and the main window may be hidden in the tray.
+        ShowMainWindow();
         var result = await window.ShowDialog<TrackedDocument?>(_mainWindow);
         if (result is not null) _main.Tracked.AddDocument(result);
     }

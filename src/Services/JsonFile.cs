@@ -66,12 +66,7 @@ public sealed class JsonFile<T> where T : new()
     {
         var folder = Path.GetDirectoryName(FilePath);
         if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
-        // Written beside the file and moved over it, so a crash mid-write leaves the old file.
-        var temp = FilePath + ".tmp";
-        using (var stream = File.Create(temp))
-        {
-            await JsonSerializer.SerializeAsync(stream, value, Options).ConfigureAwait(false);
-        }
-        File.Move(temp, FilePath, overwrite: true);
+        using var stream = File.Create(FilePath);
+        await JsonSerializer.SerializeAsync(stream, value, Options).ConfigureAwait(false);
     }
 }

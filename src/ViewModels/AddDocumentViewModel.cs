@@ -55,6 +55,13 @@ public partial class AddDocumentViewModel : ViewModelBase
     public TrackedDocument ToDocument()
     {
         var document = _editing ?? new TrackedDocument();
+        // Another manual or device makes the last check's result stale, as a relink does.
+        if (document.GarminPartNumber != Blank(ManualPartNumber) || document.SourceUrl != Blank(SourceUrl))
+        {
+            document.Status = DocumentStatus.Unknown;
+            document.LatestKnownVersion = null;
+            document.LatestKnownDownloadUrl = null;
+        }
         document.Name = Name.Trim();
         document.SourceUrl = Blank(SourceUrl);
         document.GarminPartNumber = Blank(ManualPartNumber);

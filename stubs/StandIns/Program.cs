@@ -1,6 +1,6 @@
 // Stand-in for the three outside services the app talks to: Garmin's support site (/garmin),
 // the Supabase-style sign-in service (/auth) and the subscription service (/entitlement).
-// It serves the contract in DESIGN.md from the files in data/, and is not the real services.
+// It serves what the README describes from the files in data/, and is not the real services.
 using System.Collections.Concurrent;
 using System.Reflection;
 using System.Security.Cryptography;

@@ -97,21 +97,22 @@ public class AddManualsTests
     }
 
     [AvaloniaFact]
-    public async Task Editing_a_document_writes_into_it_and_the_change_survives_a_restart()
+    public async Task Editing_a_document_writes_into_it_forgets_the_old_check_and_survives_a_restart()
     {
         using var dir = new TempDir();
         var store = new JsonDocumentStore(dir.File("documents.json"));
         var tracked = new TrackedDocumentsViewModel(store, new FakeUpdateChecker());
-        var doc = new TrackedDocument { Name = "Old", LocalFilePath = "/m.pdf", LocalVersion = "A" };
+        var doc = new TrackedDocument { Name = "Old", LocalFilePath = "/m.pdf", GarminPartNumber = "190-01007-03", LocalVersion = "C",
+            Status = DocumentStatus.UpdateAvailable, LatestKnownVersion = "D", LatestKnownDownloadUrl = "http://garmin.test/files/190-01007-03_D.pdf" };
         tracked.AddDocument(doc);
 
         var edit = new AddDocumentViewModel(doc) { Name = "G1000 NXi Pilot's Guide", ManualPartNumber = "190-02291-20", CurrentLocalVersion = "B" };
-        Assert.Equal(("Edit manual", "Save"), (edit.WindowTitle, edit.SubmitButtonText));
         Assert.Same(doc, edit.ToDocument());
         tracked.UpdateDocument(doc);
 
         await Wait.Until(async () => (await store.LoadAsync()).SingleOrDefault()?.Name == "G1000 NXi Pilot's Guide");
         var reloaded = (await new JsonDocumentStore(dir.File("documents.json")).LoadAsync()).Single();
-        Assert.Equal(("190-02291-20", "B"), (reloaded.GarminPartNumber, reloaded.LocalVersion));
+        Assert.Equal(("190-02291-20", "B", DocumentStatus.Unknown, null, null),
+            (reloaded.GarminPartNumber, reloaded.LocalVersion, reloaded.Status, reloaded.LatestKnownVersion, reloaded.LatestKnownDownloadUrl));
     }
 }

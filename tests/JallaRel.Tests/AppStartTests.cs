@@ -1,5 +1,9 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using JallaRel.Models;
 using JallaRel.Services;
 using JallaRel.ViewModels;
@@ -9,6 +13,61 @@ namespace JallaRel.Tests;
 
 public class AppStartTests
 {
+    /// <summary>
+    /// Sets up the App as Program's StartWithClassicDesktopLifetime does, headless, with its data
+    /// in dir and every server it talks to unreachable. Avalonia allows this once per process.
+    /// </summary>
+    private static ClassicDesktopStyleApplicationLifetime StartApp(TempDir dir, params string[] args)
+    {
+        string[] names = ["XDG_CONFIG_HOME", "GALROREX_GARMIN_URL", "GALROREX_AUTH_URL", "GALROREX_ENTITLEMENT_URL", "GALROREX_UPDATE_URL"];
+        var saved = names.Select(Environment.GetEnvironmentVariable).ToList();
+        Environment.SetEnvironmentVariable(names[0], dir.Path);
+        foreach (var name in names[1..4]) Environment.SetEnvironmentVariable(name, "http://localhost:1");
+        Environment.SetEnvironmentVariable(names[4], null);
+        var desktop = new ClassicDesktopStyleApplicationLifetime { Args = args };
+        TestAppBuilder.BuildAvaloniaApp().UseHarfBuzz().SetupWithLifetime(desktop);
+        for (var i = 0; i < names.Length; i++) Environment.SetEnvironmentVariable(names[i], saved[i]);
+        return desktop;
+    }
+
+    internal static async Task<T> Shown<T>(IClassicDesktopStyleApplicationLifetime desktop) where T : Window
+    {
+        await Wait.Until(() => desktop.Windows.OfType<T>().Any(w => w.IsVisible));
+        return desktop.Windows.OfType<T>().First(w => w.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task A_first_start_opens_setup_then_the_main_window_whose_shortcuts_about_and_forms_work()
+    {
+        using var dir = new TempDir();
+        using var desktop = StartApp(dir);
+        var app = (App)Application.Current!;
+        var setup = await Shown<SetupWindow>(desktop);
+        var wizard = (SetupViewModel)setup.DataContext!;
+        await wizard.NextCommand.ExecuteAsync(null);
+        wizard.SearchFolder = dir.Path;
+        await wizard.NextCommand.ExecuteAsync(null);
+        await wizard.NextCommand.ExecuteAsync(null);
+
+        var main = await Shown<MainWindow>(desktop);
+        Assert.DoesNotContain(setup, desktop.Windows);
+        Assert.Equal("Galrorex — No documents tracked", TrayIcon.GetIcons(app)![0].ToolTipText);
+        main.KeyPressQwerty(PhysicalKey.Comma, RawInputModifiers.Control);
+        var settings = await Shown<SettingsWindow>(desktop);
+        settings.KeyPressQwerty(PhysicalKey.W, RawInputModifiers.Control);
+        Assert.DoesNotContain(settings, desktop.Windows);
+
+        app.OpenAbout();
+        var about = await Shown<AboutWindow>(desktop);
+        Assert.StartsWith("Linux ", about.FindControl<TextBlock>("VersionText")!.Text);
+        await Wait.Until(() => about.FindControl<TextBlock>("UpdateButtonText")!.Text == "Updates not configured");
+
+        main.Close();
+        app.OpenAddSingleManual();
+        await Shown<AddDocumentWindow>(desktop);
+        Assert.True(main.IsVisible);
+    }
+
     [AvaloniaFact]
     public async Task Setup_wizard_walks_its_steps_and_finish_saves_the_settings()
     {

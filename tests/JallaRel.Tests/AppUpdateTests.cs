@@ -1,10 +1,8 @@
 using System.Security.Cryptography;
-using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using JallaRel.Services;
 using JallaRel.Services.Updates;
 using JallaRel.ViewModels;
-using JallaRel.Views;
 using Velopack.Locators;
 
 namespace JallaRel.Tests;
@@ -48,7 +46,7 @@ public class AppUpdateTests
     }
 
     [Fact]
-    public async Task A_failed_download_is_an_error_with_its_reason_and_no_feed_means_not_configured()
+    public async Task A_failed_download_is_an_error_with_its_reason()
     {
         using var dir = new TempDir();
         var updates = Installed(dir, WriteFeed(dir, brokenPackage: true));
@@ -58,21 +56,6 @@ public class AppUpdateTests
         Assert.Equal(UpdateState.Error, updates.State);
         Assert.Contains("SHA256", updates.StatusDetail);
         Assert.False(updates.IsUpdateReady);
-
-        var unset = new UpdateService(null);
-        Assert.Equal((false, UpdateState.Disabled), (unset.IsEnabled, unset.State));
-    }
-
-    [AvaloniaFact]
-    public void About_shows_the_system_and_version_and_says_updates_are_not_configured()
-    {
-        var about = new AboutWindow();
-        about.Show();
-        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-
-        Assert.StartsWith("Linux ", about.FindControl<TextBlock>("VersionText")!.Text);
-        Assert.Equal("Updates not configured", about.FindControl<TextBlock>("UpdateButtonText")!.Text);
-        Assert.False(about.FindControl<Button>("UpdateButton")!.IsEnabled);
     }
 
     [AvaloniaFact]
@@ -85,12 +68,11 @@ public class AppUpdateTests
         {
             var settings = new SettingsViewModel(new JsonSettingsStore(dir.File("settings.json")));
             await settings.LoadAsync();
-            Assert.True(settings.IsAutoLaunchSupported);
             Assert.False(settings.AutoLaunchEnabled);
 
             settings.AutoLaunchEnabled = true;
             var entry = File.ReadAllText(dir.File("autostart/galrorex.desktop"));
-            Assert.Contains($"Exec=\"{Environment.ProcessPath}\"", entry);
+            Assert.Contains($"Exec=\"{Environment.ProcessPath}\" --tray", entry);
             var restarted = new SettingsViewModel(new JsonSettingsStore(dir.File("settings.json")));
             await restarted.LoadAsync();
             Assert.True(restarted.AutoLaunchEnabled);

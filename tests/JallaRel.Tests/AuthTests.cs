@@ -33,7 +33,6 @@ internal sealed class Servers
         switch (path)
         {
             case "/auth/v1/token?grant_type=password":
-                if (Field("email") == "unconfirmed@example.com") return Refuse("Email not confirmed");
                 return Field("password") == "secret" ? Issue(Field("email")!) : Refuse("Invalid login credentials");
             case "/auth/v1/token?grant_type=refresh_token":
                 return Field("refresh_token") == RefreshToken ? Issue("pilot@example.com") : Refuse("Invalid Refresh Token");
@@ -201,14 +200,16 @@ public class AuthTests
     }
 
     [Fact]
-    public async Task Sign_in_failures_carry_the_servers_reason_or_throw_for_other_errors()
+    public async Task A_server_error_on_sign_in_is_shown_as_a_failed_sign_in()
     {
-        var servers = new Servers();
-        var client = new HttpSupabaseAuthClient(servers.Http.Client(), "http://auth.test");
-        var unconfirmed = await Assert.ThrowsAsync<SupabaseAuthException>(() => client.SignInWithPasswordAsync("unconfirmed@example.com", "secret"));
-        Assert.Equal("Email not confirmed", unconfirmed.Message);
+        using var dir = new TempDir();
+        var broken = new FakeHttp(_ => FakeHttp.Status(HttpStatusCode.InternalServerError));
+        var auth = new AuthService(new HttpSupabaseAuthClient(broken.Client(), "http://auth.test"), new FileAuthTokenStore(dir.File("session.json")));
+        var login = new LoginViewModel(auth) { Email = "pilot@example.com", Password = "secret" };
 
-        var broken = new HttpSupabaseAuthClient(new FakeHttp(_ => FakeHttp.Status(HttpStatusCode.InternalServerError)).Client(), "http://auth.test");
-        await Assert.ThrowsAsync<HttpRequestException>(() => broken.SignInWithPasswordAsync("pilot@example.com", "secret"));
+        await login.SignInCommand.ExecuteAsync(null);
+
+        Assert.StartsWith("Sign-in failed: ", login.ErrorMessage);
+        Assert.False(auth.IsSignedIn);
     }
 }

@@ -1,9 +1,13 @@
 using System.Net;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using JallaRel.Models;
 using JallaRel.Services;
 using JallaRel.Services.Entitlement;
 using JallaRel.ViewModels;
+using JallaRel.Views;
 
 namespace JallaRel.Tests;
 
@@ -136,6 +140,59 @@ public class TrackedTests
         Assert.Equal("Check canceled after 1 document.", s.Tracked.StatusMessage);
         Assert.Equal(DocumentStatus.Unknown, second.Status);
         Assert.False(s.Tracked.IsChecking);
+    }
+
+    [AvaloniaFact]
+    public async Task Search_narrows_the_list_and_remove_takes_the_selected_document_out_and_logs_it()
+    {
+        using var s = new Setup(FakeGarmin.Serving(FakeGarmin.Catalog));
+        s.Track("G1000 NXi Pilot's Guide", "190-02291-20", "010-01234-00", "B");
+        var gtn = s.Track("GTN 750Xi Pilot's Guide", "190-01007-03", "010-02345-00", "C");
+
+        s.Tracked.SearchText = "01007";
+        Assert.Equal([gtn], s.Tracked.DocumentsView.Cast<TrackedDocument>());
+        s.Tracked.SelectedDocument = gtn;
+        s.Tracked.RemoveSelectedCommand.Execute(null);
+
+        await Wait.Until(async () => (await s.Log.LoadAsync()).Any(e => e.Message == "Stopped tracking GTN 750Xi Pilot's Guide"));
+        Assert.Equal(["G1000 NXi Pilot's Guide"], (await s.Documents.LoadAsync()).Select(d => d.Name));
+    }
+
+    [AvaloniaFact]
+    public async Task A_relinked_file_is_checked_again_and_reveal_opens_the_files_folder()
+    {
+        using var s = new Setup(FakeGarmin.Serving(FakeGarmin.Catalog));
+        var doc = s.Track("moved", "190-02291-20", "010-01234-00", "B", fileExists: false);
+        await s.Tracked.CheckOneAsync(doc);
+        Assert.Equal(DocumentStatus.FileMissing, doc.Status);
+
+        // What the row's relink handler does with the file the user picked.
+        var found = s.Dir.File("found.pdf");
+        File.WriteAllText(found, "%PDF");
+        doc.LocalFilePath = found;
+        doc.Status = DocumentStatus.Unknown;
+        s.Tracked.UpdateDocument(doc);
+        await s.Tracked.CheckOneAsync(doc);
+        Assert.Equal((found, DocumentStatus.UpToDate), (doc.LocalFilePath, doc.Status));
+        Assert.Equal(found, (await s.Documents.LoadAsync()).Single().LocalFilePath);
+
+        var bin = Directory.CreateDirectory(s.Dir.File("bin")).FullName;
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$@\" > {s.Dir.File("opened")}\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            var window = new Window { Content = new TrackedDocumentsView { DataContext = s.Tracked } };
+            window.Show();
+            window.GetVisualDescendants().OfType<Button>().Single(b => ToolTip.GetTip(b) as string == "Show in Finder")
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+        await Wait.Until(() => File.Exists(s.Dir.File("opened")) && File.ReadAllText(s.Dir.File("opened")) == s.Dir.Path + "\n");
     }
 
     [Fact]
