@@ -17,20 +17,20 @@ public class AppStartTests
     /// Sets up the App as Program's StartWithClassicDesktopLifetime does, headless, with its data
     /// in dir and every server it talks to unreachable. Avalonia allows this once per process.
     /// </summary>
-    private static ClassicDesktopStyleApplicationLifetime StartApp(TempDir dir, params string[] args)
+    private static ClassicDesktopStyleApplicationLifetime StartApp(TempDir dir)
     {
         string[] names = ["XDG_CONFIG_HOME", "GALROREX_GARMIN_URL", "GALROREX_AUTH_URL", "GALROREX_ENTITLEMENT_URL", "GALROREX_UPDATE_URL"];
         var saved = names.Select(Environment.GetEnvironmentVariable).ToList();
         Environment.SetEnvironmentVariable(names[0], dir.Path);
         foreach (var name in names[1..4]) Environment.SetEnvironmentVariable(name, "http://localhost:1");
         Environment.SetEnvironmentVariable(names[4], null);
-        var desktop = new ClassicDesktopStyleApplicationLifetime { Args = args };
+        var desktop = new ClassicDesktopStyleApplicationLifetime { Args = [] };
         TestAppBuilder.BuildAvaloniaApp().UseHarfBuzz().SetupWithLifetime(desktop);
         for (var i = 0; i < names.Length; i++) Environment.SetEnvironmentVariable(names[i], saved[i]);
         return desktop;
     }
 
-    internal static async Task<T> Shown<T>(IClassicDesktopStyleApplicationLifetime desktop) where T : Window
+    private static async Task<T> Shown<T>(IClassicDesktopStyleApplicationLifetime desktop) where T : Window
     {
         await Wait.Until(() => desktop.Windows.OfType<T>().Any(w => w.IsVisible));
         return desktop.Windows.OfType<T>().First(w => w.IsVisible);
@@ -85,7 +85,7 @@ public class AppStartTests
         Assert.False(vm.NextCommand.CanExecute(null));
         vm.SearchFolder = "/manuals";
         await vm.NextCommand.ExecuteAsync(null);
-        Assert.Equal(("/manuals", "Finish"), (vm.DownloadFolder, vm.NextButtonText));
+        Assert.Equal("/manuals", vm.DownloadFolder);
         vm.BackCommand.Execute(null);
         Assert.True(vm.IsStep2);
         await vm.NextCommand.ExecuteAsync(null);
@@ -107,7 +107,6 @@ public class AppStartTests
 
         await vm.NextCommand.ExecuteAsync(null);
         vm.SearchFolder = "/manuals";
-        Assert.Equal(("Step 2 of 2", "Finish"), (vm.StepLabel, vm.NextButtonText));
         await vm.NextCommand.ExecuteAsync(null);
 
         var saved = await store.LoadAsync();

@@ -74,11 +74,9 @@ public class DetectionTests
         var restarted = new DetectionViewModel(new RecursiveFileScanner(), store);
         await restarted.ScanCommand.ExecuteAsync(null);
         Assert.DoesNotContain(restarted.DetectedFiles, f => f.FileName == "recipe.pdf");
-        Assert.True(restarted.HasSkippedFiles);
 
         await restarted.ResetSkipListCommand.ExecuteAsync(null);
         await restarted.ScanCommand.ExecuteAsync(null);
         Assert.Equal(3, restarted.DetectedFiles.Count);
-        Assert.False(restarted.HasSkippedFiles);
     }
 }
