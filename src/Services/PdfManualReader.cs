@@ -4,7 +4,7 @@ using UglyToad.PdfPig;
 namespace JallaRel.Services;
 
 /// <summary>What a PDF says about itself: its title, and the Garmin manual part number and revision it names.</summary>
-public record PdfManualInfo(string? Title, string? PartNumber, string? Revision = null);
+public record PdfManualInfo(string? Title, string? PartNumber, string? Revision);
 
 public static class PdfManualReader
 {

@@ -13,7 +13,7 @@ public partial class MatchedManualViewModel : ViewModelBase
     [ObservableProperty]
     private bool _isChecked = true;
 
-    public MatchedManualViewModel(GarminManual entry, string sourcePath, string? revision = null)
+    public MatchedManualViewModel(GarminManual entry, string sourcePath, string? revision)
     {
         _entry = entry;
         SourcePath = sourcePath;
