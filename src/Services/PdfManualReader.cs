@@ -12,7 +12,7 @@ public static class PdfManualReader
     private static readonly Regex PartNumber = new(@"(?<!\d)190-\d{5}-\d{2}(?!\d)");
 
     /// <summary>The revision a manual's first page names, e.g. "Rev. B".</summary>
-    private static readonly Regex Revision = new(@"\bRev\.?\s*([A-Z0-9]{1,3})\b");
+    private static readonly Regex Revision = new(@"(?<=\bRev\.?\s*)[A-Z0-9]{1,3}\b");
 
     /// <summary>
     /// The part number is looked for in the file name, then the title, then the first page. A
@@ -33,11 +33,10 @@ public static class PdfManualReader
         {
         }
 
-        var part = Find(Path.GetFileName(path)) ?? Find(title) ?? Find(firstPage);
-        var revision = firstPage is null ? null : Revision.Match(firstPage) is { Success: true } r ? r.Groups[1].Value : null;
-        return new PdfManualInfo(title, part, revision);
+        var part = Find(PartNumber, Path.GetFileName(path)) ?? Find(PartNumber, title) ?? Find(PartNumber, firstPage);
+        return new PdfManualInfo(title, part, Find(Revision, firstPage));
     }
 
-    private static string? Find(string? text)
-        => text is null ? null : PartNumber.Match(text) is { Success: true } m ? m.Value : null;
+    private static string? Find(Regex regex, string? text)
+        => text is null ? null : regex.Match(text) is { Success: true } m ? m.Value : null;
 }
