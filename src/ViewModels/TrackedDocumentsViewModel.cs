@@ -455,7 +455,8 @@ namespace JallaRel.ViewModels
                 document.LastCheckedUtc = DateTimeOffset.UtcNow;
 
                 StatusMessage = $"{document.Name}: downloaded to {download.FilePath}";
-                await LogAsync(new LogEntry
+                // Not awaited, so a failed log write can't turn a finished download into a failure.
+                _ = LogAsync(new LogEntry
                 {
                     Type = LogEntryType.DownloadCompleted,
                     DocumentName = document.Name,
@@ -469,7 +470,7 @@ namespace JallaRel.ViewModels
             catch (Exception ex)
             {
                 StatusMessage = $"{document.Name}: download failed — {ex.Message}";
-                await LogAsync(new LogEntry
+                _ = LogAsync(new LogEntry
                 {
                     Type = LogEntryType.CheckFailed,
                     DocumentName = document.Name,
