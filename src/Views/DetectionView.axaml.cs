@@ -1,3 +1,4 @@
+using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -82,10 +83,7 @@ public partial class DetectionView : UserControl
             return;
 
         // Snapshot the checked paths before invoking AddDevice.
-        var paths = System.Linq.Enumerable.ToList(
-            System.Linq.Enumerable.Select(
-                System.Linq.Enumerable.Where(vm.DetectedFiles, f => f.IsSelected),
-                f => f.FilePath));
+        var paths = vm.DetectedFiles.Where(f => f.IsSelected).Select(f => f.FilePath).ToList();
 
         // Paths come from DetectedFiles, not the DetectedFilesView the list shows. With nothing
         // checked, no dialog opens.
