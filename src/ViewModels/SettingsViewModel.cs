@@ -134,8 +134,7 @@ public partial class SettingsViewModel : ViewModelBase
     private async Task RemoveSelectedFolderAsync()
     {
         if (SelectedFolder is null) return;
-        var path = SelectedFolder;
-        SearchFolders.Remove(path);
+        SearchFolders.Remove(SelectedFolder);
         await PersistAsync();
     }
 
