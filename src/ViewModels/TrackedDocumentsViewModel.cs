@@ -13,12 +13,12 @@ using JallaRel.Services;
 
 namespace JallaRel.ViewModels
 {
+    /// <summary>
+    /// Holds the tracked list, keeps the aggregate status in step with each item's Status, and
+    /// runs checks one at a time under IsChecking.
+    /// </summary>
     public partial class TrackedDocumentsViewModel : ViewModelBase
     {
-        /// <summary>
-        /// Holds the tracked list, keeps the aggregate status in step with each item's Status, and
-        /// runs checks one at a time under IsChecking.
-        /// </summary>
         private readonly IDocumentStore _store;
         private readonly IUpdateChecker _checker;
         /// <summary>
@@ -89,12 +89,12 @@ namespace JallaRel.ViewModels
                 int updates = Documents.Count(d => d.Status == DocumentStatus.UpdateAvailable);
                 int errors = Documents.Count(d => d.Status == DocumentStatus.Error);
                 int unknown = Documents.Count(d => d.Status == DocumentStatus.Unknown);
-                string okNoun = total == 1 ? "document" : "documents";
+                string noun = total == 1 ? "document" : "documents";
 
-                if (updates > 0) return $"{total} {okNoun} · {updates} update{(updates == 1 ? "" : "s")} available";
-                if (errors > 0) return $"{total} {okNoun} · {errors} error{(errors == 1 ? "" : "s")}";
-                if (unknown > 0) return $"{total} {okNoun} · {unknown} not yet checked";
-                return $"{total} {okNoun} · all up to date";
+                if (updates > 0) return $"{total} {noun} · {updates} update{(updates == 1 ? "" : "s")} available";
+                if (errors > 0) return $"{total} {noun} · {errors} error{(errors == 1 ? "" : "s")}";
+                if (unknown > 0) return $"{total} {noun} · {unknown} not yet checked";
+                return $"{total} {noun} · all up to date";
             }
         }
 
